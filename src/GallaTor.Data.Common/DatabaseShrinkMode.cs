@@ -1,0 +1,5 @@
+namespace GallaTor.Data.Common;
+
+public enum DatabaseShrinkMode {
+    Default
+}
