@@ -119,19 +119,19 @@ public abstract class SybaseDapperWorker : DapperDBWorker {
     protected override DbCommand CreateDbCommand(IDbConnection dbCnx, CommandDefinition command)  {
             // The cast throws InvalidCastException if the connection or transaction is not an Ase
             // type.
-            var aseCnx = ((AseConnection)dbCnx);
+            var aseCnx = (AseConnection)dbCnx;
             var aseCommand = new AseCommand(command.CommandText, aseCnx, (AseTransaction?)command.Transaction) {
                 CommandTimeout = command.CommandTimeout ?? DefaultTimeOut,
                 CommandType = command.CommandType.GetValueOrDefault(CommandType.Text)
             };
             if (command.Parameters is not null) {
-                var propertyList = command.Parameters.GetType();
+                var parametersType = command.Parameters.GetType();
                 // DynamicParameters is refused because only the public properties of a plain
                 // object are turned into parameters here.
-                if (typeof(DynamicParameters).IsAssignableFrom(propertyList)) {
+                if (typeof(DynamicParameters).IsAssignableFrom(parametersType)) {
                     throw new NotSupportedException(CB_Data_Sybase.SybaseDapperWorker_CreateDbCommand_NotSupportedException);
                 }
-                var properties = propertyList.GetProperties();
+                var properties = parametersType.GetProperties();
 
                 foreach (var property in properties) {
                     var value = property.GetValue(command.Parameters);
